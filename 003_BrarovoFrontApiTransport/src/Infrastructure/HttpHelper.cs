@@ -1,0 +1,34 @@
+using System;
+using iikoTransport.Common.Contracts;
+using iikoTransport.ServiceClient;
+using iikoTransport.TransportService.Client;
+using Newtonsoft.Json;
+using iikoTransport.TransportService.Contracts;
+using Brarovo.Front.Api.Transport.Extensions;
+using Formatting = Newtonsoft.Json.Formatting;
+
+namespace Brarovo.Front.Api.Transport.Infrastructure
+{
+    public static class HttpHelper
+    {
+        public static MethodCallSettings AddAuth(this MethodCallSettings callSettings, RabbitMqCredentials credentials, Guid correlationId)
+        {
+            return callSettings.AddAuth(credentials.AppId, credentials.Password, correlationId);
+        }
+
+        /// <summary>
+        /// Adds the app type, app id, password and correlation id headers used for cloud
+        /// authentication. It changes the settings object passed in and returns that same object,
+        /// so calls can be chained.
+        /// </summary>
+        public static MethodCallSettings AddAuth(this MethodCallSettings callSettings, string appId, string password, Guid correlationId)
+        {
+            callSettings.Headers.SetAppType(ExternalSystemType.Brarovo.ToString());
+            callSettings.Headers.SetAppId(appId);
+            callSettings.Headers.SetPassword(password);
+            callSettings.Headers.SetCorrelationId(correlationId.ToString());
+
+            return callSettings;
+        }
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+using System.Linq;
+
+namespace Brarovo.Deployment.CustomActions.Common
+{
+    internal static class PathHelper
+    {
+        private static readonly char[] PathSeparators = new[]
+                                                        {
+                                                            Path.DirectorySeparatorChar,
+                                                            Path.AltDirectorySeparatorChar
+                                                        };
+
+        /// <summary>
+        /// Trim removes separators from both ends of the path, not only the end, e.g. "\dir\"
+        /// becomes "dir".
+        /// </summary>
+        public static string TrimTrailingPathSeparator(string path)
+        {
+            if (path == null)
+                throw new ArgumentNullException(nameof(path));
+            return path.Trim(PathSeparators);
+        }
+
+        public static string EnsureTrailingPathSeparator(string path)
+        {
+            if (path == null)
+                throw new ArgumentNullException(nameof(path));
+            // An empty string is returned unchanged rather than becoming a lone separator.
+            if (path.Length <= 0 || PathSeparators.Contains(path.Last()))
+                return path;
+            return path + Path.DirectorySeparatorChar;
+        }
+    }
+}
