@@ -13,17 +13,16 @@ namespace Brarovo.Deployment.CustomActions.Common
                                                         };
 
         /// <summary>
-        /// Trim removes separators from both ends of the path, not only the end, e.g. "\dir\"
-        /// becomes "dir".
+        /// Removes separators from the end of the path only, e.g. "\dir\" becomes "\dir".
         /// </summary>
         public static string TrimTrailingPathSeparator(string path)
         {
             if (path == null)
                 throw new ArgumentNullException(nameof(path));
-            return path.Trim(PathSeparators);
+            return path.TrimEnd(PathSeparators);
         }
 
-        public static string EnsureTrailingPathSeparator(string path)
+        public static string EnsureTrailingPathSeparator(this string path)
         {
             if (path == null)
                 throw new ArgumentNullException(nameof(path));

@@ -116,16 +116,15 @@ namespace Brarovo.Deployment.CustomActions.Common
 
 
             // Two matches are equal as values when all their capture groups, not counting the
-            // whole match, agree without regard to case. The hash is case-sensitive, which keeps
-            // equal matches together only when case agrees.
+            // whole match, agree without regard to case; the hash ignores case too.
             var valueComparer = new FunctionalEqualityComparer<Match>(
                 (arg1, arg2) => arg1.Groups.Cast<Group>().Skip(1).Select(g => g.Value).SequenceEqual(arg2.Groups.Cast<Group>().Skip(1).Select(g => g.Value), StringComparer.InvariantCultureIgnoreCase),
-                match => string.Join("|", match.Groups.Cast<Group>().Skip(1).Select(g => g.Value)).GetHashCode());
+                match => StringComparer.InvariantCultureIgnoreCase.GetHashCode(string.Join("|", match.Groups.Cast<Group>().Skip(1).Select(g => g.Value))));
 
             // Items are the same option when their id groups are equal without regard to case.
             var idComparer = new FunctionalEqualityComparer<Match>(
                 (arg1, arg2) => string.Equals(arg1.Groups[parsingOptionId].Value, arg2.Groups[parsingOptionId].Value, StringComparison.InvariantCultureIgnoreCase),
-                match => match.Groups[parsingOptionId].Value.GetHashCode());
+                match => StringComparer.InvariantCultureIgnoreCase.GetHashCode(match.Groups[parsingOptionId].Value));
 
             // User items that differ from every base item are user edits and take priority over
             // desired items.

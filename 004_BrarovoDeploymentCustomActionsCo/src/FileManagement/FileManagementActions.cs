@@ -148,7 +148,7 @@ namespace Brarovo.Deployment.CustomActions.Common.FileManagement
 			// The path must contain a separator somewhere after its first character. This rejects
 			// empty or bare names such as "data", so the walk never starts from the current
 			// directory.
-			if (source.IndexOfAny (new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }) < 1)
+			if (source.LastIndexOfAny (new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }) < 1)
 				throw new ArgumentException("Invalid path: " + source);
 			// The root is appended after all its subfolders, so removal entries for nested folders
 			// are scheduled before the entry for the root itself.

@@ -1,0 +1,12 @@
+CREATE TABLE `Component` (`Component` TEXT PRIMARY KEY, `Directory_` TEXT);
+CREATE TABLE `File` (`File` TEXT PRIMARY KEY, `Component_` TEXT, `FileName` TEXT, `FileSize` INTEGER, `Version` TEXT);
+CREATE TABLE `MsiFileHash` (`File_` TEXT PRIMARY KEY, `Options` INTEGER, `HashPart1` INTEGER, `HashPart2` INTEGER, `HashPart3` INTEGER, `HashPart4` INTEGER);
+CREATE TABLE `CustomAction` (`Action` TEXT PRIMARY KEY, `Type` INTEGER, `Source` TEXT, `Target` TEXT);
+INSERT INTO `CustomAction` VALUES ('ExecWriteIntegrityVerificationFile', 1025, 'CustomActionsCommon', 'ExecWriteIntegrityVerificationFile');
+INSERT INTO `Component` VALUES ('MainComponent', 'INSTALLDIR');
+INSERT INTO `Component` VALUES ('PluginComponent', 'PLUGINSDIR');
+INSERT INTO `File` VALUES ('AppExe', 'MainComponent', 'app.exe', 5, '');
+INSERT INTO `File` VALUES ('ReadMe', 'MainComponent', 'README~1.TXT|readme.txt', 7, '0.0.0.0');
+INSERT INTO `File` VALUES ('AppPdb', 'MainComponent', 'app.pdb', 3, '');
+INSERT INTO `File` VALUES ('Plugin', 'PluginComponent', 'plugin.dll', 4, '');
+INSERT INTO `MsiFileHash` VALUES ('AppExe', 0, 1, 2, 3, 4);
