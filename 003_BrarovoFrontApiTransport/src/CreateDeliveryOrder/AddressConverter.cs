@@ -1,7 +1,7 @@
 using System;
 using System.Text;
-using iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder;
-using iikoTransport.Utils;
+using braratroTransport.OrdersService.Contracts.Front.Incoming.CreateOrder;
+using braratroTransport.Utils;
 using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.Transport.CreateDeliveryOrder.Wrappers;

@@ -1,6 +1,6 @@
 using System;
-using iikoTransport.OrdersService.Contracts.Front.Incoming;
-using iikoTransport.Utils;
+using braratroTransport.OrdersService.Contracts.Front.Incoming;
+using braratroTransport.Utils;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Transport.Exceptions;

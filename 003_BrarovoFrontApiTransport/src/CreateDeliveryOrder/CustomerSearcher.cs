@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using iikoTransport.OrdersService.Contracts.Front.Common;
+using braratroTransport.OrdersService.Contracts.Front.Common;
 using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Data.Search;
 using Brarovo.Front.Api.Extensions;

@@ -6,8 +6,8 @@ using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.Transport.Extensions;
 using Brarovo.Front.Api.Transport.Infrastructure;
-using iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder;
-using iikoTransport.Utils;
+using braratroTransport.OrdersService.Contracts.Front.Incoming.CreateOrder;
+using braratroTransport.Utils;
 using Brarovo.Framework.Common;
 
 namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder

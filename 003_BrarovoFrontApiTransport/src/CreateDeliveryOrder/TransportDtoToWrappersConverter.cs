@@ -1,10 +1,10 @@
 using System;
 using System.ComponentModel;
-using iikoTransport.OrdersService.Contracts.Front.Common;
+using braratroTransport.OrdersService.Contracts.Front.Common;
 using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Transport.CreateDeliveryOrder.Wrappers;
 using BrdGender = Brarovo.Front.Api.Data.Brd.Gender;
-using TransportGender = iikoTransport.OrdersService.Contracts.Front.Common.Gender;
+using TransportGender = braratroTransport.OrdersService.Contracts.Front.Common.Gender;
 
 namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 {

@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using iikoTransport.TransportService.Contracts;
-using iikoTransport.TransportService.Contracts.SyncSystem;
+using braratroTransport.TransportService.Contracts;
+using braratroTransport.TransportService.Contracts.SyncSystem;
+using braratroTransport.SyncService.Contracts.Front;
 
 namespace Brarovo.Front.Api.Transport.Infrastructure
 {

@@ -9,12 +9,12 @@ using Brarovo.Front.Api.Transport.Extensions;
 using Brarovo.Front.Api.Transport.Infrastructure.BugReport;
 using Brarovo.Front.Api.Transport.Infrastructure.Notifications;
 using Brarovo.Front.Api.Transport.MessagesQueue;
-using iikoTransport.Common.Contracts;
-using iikoTransport.ServiceClient;
-using iikoTransport.TransportService.Client;
-using iikoTransport.TransportService.Contracts;
-using iikoTransport.TransportService.Contracts.Exceptions;
-using LogLevel = iikoTransport.TransportService.Contracts.LogLevel;
+using braratroTransport.Common.Contracts;
+using braratroTransport.ServiceClient;
+using braratroTransport.TransportService.Client;
+using braratroTransport.TransportService.Contracts;
+using braratroTransport.TransportService.Contracts.Exceptions;
+using LogLevel = braratroTransport.TransportService.Contracts.LogLevel;
 
 namespace Brarovo.Front.Api.Transport.Infrastructure
 {
@@ -302,7 +302,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
 			var fingerprints = GetFingerprints();
 			if (string.IsNullOrWhiteSpace(fingerprints)) return null;
 			return new HandshakeRequest(
-				ExternalSystemType.IikoFront,
+				ExternalSystemType.BraratroFront,
 				fingerprints,
 				"passFront",
 				PluginContextEx.PluginVersion,

@@ -1,9 +1,9 @@
 using System;
-using iikoTransport.Common.Contracts;
-using iikoTransport.ServiceClient;
-using iikoTransport.TransportService.Client;
+using braratroTransport.Common.Contracts;
+using braratroTransport.ServiceClient;
+using braratroTransport.TransportService.Client;
 using Newtonsoft.Json;
-using iikoTransport.TransportService.Contracts;
+using braratroTransport.TransportService.Contracts;
 using Brarovo.Front.Api.Transport.Extensions;
 using Formatting = Newtonsoft.Json.Formatting;
 

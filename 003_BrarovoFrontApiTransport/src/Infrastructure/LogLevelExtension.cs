@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using iikoTransport.TransportService.Contracts;
+using braratroTransport.TransportService.Contracts;
 
 namespace Brarovo.Front.Api.Transport.Infrastructure {
 	internal static class LogLevelExtension {

@@ -17,7 +17,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
         private readonly TimeSpan dailyLogTime = new TimeSpan(0, 5, 0);
         private readonly TimeSpan statusRate = TimeSpan.FromMinutes(10);
         private string uocId;
-        private global::iikoTransport.TransportService.Contracts.FrontExchangeOptions? exchangeOptions;
+        private global::braratroTransport.TransportService.Contracts.FrontExchangeOptions? exchangeOptions;
         private bool handshakeSuccess;
 
         public LogVersionWorker(HandshakeWorker handshakeWorker, WebSocketWorker webSocketWorker)
@@ -71,7 +71,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
                 // so early status lines leave out the mode and show an empty UocId.
                 if (exchangeOptions != null)
                 {
-                    var isUoc = exchangeOptions.Value.HasFlag(global::iikoTransport.TransportService.Contracts.FrontExchangeOptions.Uoc);
+                    var isUoc = exchangeOptions.Value.HasFlag(global::braratroTransport.TransportService.Contracts.FrontExchangeOptions.Uoc);
                     var isUoc_s = isUoc ? "On, " : "Off";
                     // The connection is reported as up when the worker is skipping HTTP
                     // handshakes.

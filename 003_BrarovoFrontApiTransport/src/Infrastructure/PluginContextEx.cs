@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.Reflection;
 using Microsoft.Win32;
 using Brarovo.Front.Api.Transport.Config;
-using Brarovo.Front.Api.Transport.Reserves;
-using Brarovo.Front.Api.Transport.TroubleShooterService;
 using Brarovo.Front.Api.V9Preview7;
 
 namespace Brarovo.Front.Api.Transport.Infrastructure
@@ -22,8 +20,6 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
         public static BugReportNotifier BugReportNotifier { get; } = BugReportNotifier.Instance;
         public static ITransportConfig Config { get; } = TransportConfig.Instance;
         public static OrderOperationsNotifier OrderOperationsNotifier { get; } = OrderOperationsNotifier.Instance;
-        public static TroubleshooterWcfServiceClient TroubleshooterService { get; } = TroubleshooterClientWrapper.Instance;
-        public static TablesInRestaurantSectionsCache TablesInRestaurantSectionsCache { get; } = TablesInRestaurantSectionsCache.Instance;
         /// <summary>
         /// Captured once at type initialisation, so a later daylight-saving or timezone change is
         /// not reflected. Example: UTC+03:00 gives 180.

@@ -1,5 +1,5 @@
 using System;
-using iikoTransport.TransportService.Contracts;
+using braratroTransport.TransportService.Contracts;
 using Brarovo.Front.Api.Transport.MessagesQueue;
 
 namespace Brarovo.Front.Api.Transport.Infrastructure

@@ -1,7 +1,7 @@
 using System;
 using System.Data.Linq.Mapping;
-using iikoTransport.SyncService.Contracts.Front;
-using iikoTransport.Utils;
+using braratroTransport.SyncService.Contracts.Front;
+using braratroTransport.Utils;
 
 namespace Brarovo.Front.Api.Transport.MessagesQueue
 {
