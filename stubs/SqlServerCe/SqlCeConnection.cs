@@ -68,7 +68,7 @@ namespace System.Data.SqlServerCe
             }
         }
 
-        public override string Database => string.Empty;
+        public override string Database => DataSource;
         public override string DataSource => DataSourceOf(connectionString);
         public override string ServerVersion => "4.0.8876.1";
         public override ConnectionState State => inner.State;
@@ -200,7 +200,17 @@ namespace System.Data.SqlServerCe
         public override IsolationLevel IsolationLevel => Inner.IsolationLevel;
         protected override DbConnection DbConnection => connection;
         public override void Commit() => Inner.Commit();
-        public override void Rollback() => Inner.Rollback();
+        public override void Rollback()
+        {
+            try
+            {
+                Inner.Rollback();
+            }
+            catch (SqliteException e) when (e.Message.Contains("no transaction is active"))
+            {
+                // SQLite has already rolled back after a full database.
+            }
+        }
 
         protected override void Dispose(bool disposing)
         {
