@@ -113,7 +113,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
 
         private void HandshakeWorker_HandshakeResultChanged(HandshakeResult handshakeResult)
         {
-            uocId = handshakeResult.Credentials.AppId;
+            uocId = handshakeResult.Credentials?.AppId;
             exchangeOptions = handshakeResult.ExchangeOptions;
         }
     }

@@ -601,6 +601,8 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
         public FrontHandshakeResponse Handshake(out Guid correlationId)
         {
             handshakeLogger.Log();
+            // Each call asks for the next response; the one read below answers the previous request.
+            EnqueueHandshakeRequest();
 
             // The slot is cleared before the expiry and error checks, so each response is consumed
             // once, even when it is expired or gets thrown as an exception.

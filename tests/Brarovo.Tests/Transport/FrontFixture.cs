@@ -31,12 +31,25 @@ namespace Brarovo.Tests.Transport
         public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "brarovo-tests", "transport-" + Guid.NewGuid().ToString("N"));
         private static readonly Street EmptyStreet = new Street { Id = new Guid("F8AAF1EC-8F46-907F-9357-E4C27BAB5F78"), Name = "" };
 
+        /// <summary>The loopback port of the cloud stand-in, which the config's bug report URL names.</summary>
+        public static readonly int CloudPort = FreePort();
+
         static FrontFixture()
         {
             Directory.CreateDirectory(DataFolder);
             Environment.SetEnvironmentVariable("BRAROVO_TRANSPORT_DATA", DataFolder);
             File.WriteAllText(Path.Combine(DataFolder, "transport.config.json"),
-                "{ \"MinHandshakeIntervalSeconds\": 0.2, \"MaxHandshakeIntervalSeconds\": 5, \"DefaultHandshakeIntervalSeconds\": 0.5, \"BugReportIntervalMinutes\": 60 }");
+                "{ \"MinHandshakeIntervalSeconds\": 0.2, \"MaxHandshakeIntervalSeconds\": 5, \"DefaultHandshakeIntervalSeconds\": 0.5, " +
+                $"\"BugReportIntervalMinutes\": 60, \"BugReportUrl\": \"http://127.0.0.1:{CloudPort}/bugreport\" }}");
+        }
+
+        private static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public FrontFixture()
