@@ -40,6 +40,7 @@ namespace Brarovo.Tests.Transport
                     CloudStandIn.Until(() => Shown("### Authorized") && Shown("Exchange with Cloud API is enabled"));
                     Assert.Contains("0aff;", (string)cloud.ReceivedOn("Transport/Handshake")["data"]);
                     Assert.Contains(f.Front.Output, line => line == "EXTERNAL NOTIFICATION: CloudApiConnectionStatus = Active");
+                    Assert.True(Shown("Cloud API plugin for group Main hall"));
 
                     cloud.Send("Orders/UpdateDeliveryCourier", new { OrderId = f.Delivery.Id, CourierId = f.Courier.Id }.ToJson());
                     CloudStandIn.Until(() => cloud.Received().Count(r => (string)r["route"] == OutgoingRoutes.DeliveryOrderUpdated) >= 2);

@@ -142,3 +142,45 @@ namespace Brarovo.Tests.Transport
         }
     }
 }
+
+namespace Brarovo.Tests.Transport
+{
+    using braratroTransport.SyncService.Contracts.Front;
+    using braratroTransport.TransportService.Contracts.SyncSystem;
+    using Brarovo.Front.Api.Transport.Infrastructure.Notifications;
+
+    [Collection("Front")]
+    public class NotifiersServiceTests
+    {
+        private readonly FrontFixture f = new FrontFixture();
+
+        [Fact]
+        public void ReportsSubscribedChangesAndAliveUntilUnsubscribed()
+        {
+            var notifiers = new NotifiersService(f.Queue);
+            f.Delivery.DeliveryId = Guid.NewGuid();
+            var own = new Brarovo.Front.Api.InMemory.DeliveryOrder { Id = Guid.NewGuid(), Number = 9 };
+            try
+            {
+                DeliveryOrdersUpdateInfo.SkipExternalOrders = true;
+                notifiers.SubscribeOnNotifications(new[] { new EventSubscription<FrontSyncEntityType> { EntityType = FrontSyncEntityType.DeliveryOrder } }, TimeSpan.FromMinutes(10));
+
+                f.Front.NotifyChanged(f.Delivery);
+                f.Front.NotifyChanged(own);
+                f.Front.NotifyChanged(f.TableOrder);
+                notifiers.UnsubscribeFromNotifications();
+                f.Front.NotifyChanged(own);
+            }
+            finally
+            {
+                DeliveryOrdersUpdateInfo.SkipExternalOrders = false;
+            }
+
+            var update = Assert.Single(f.Queued(OutgoingRoutes.DeliveryOrderUpdated));
+            Assert.Contains(own.Id.ToString(), update.Data);
+            Assert.Equal((int)FrontSyncEntityType.DeliveryOrder, update.RevisionEntityType);
+            Assert.Empty(f.Queued(OutgoingRoutes.TableOrderUpdated));
+            Assert.Contains(f.Front.TerminalGroup.Id.ToString(), Assert.Single(f.Queued(OutgoingRoutes.TerminalGroupAlive)).Data);
+        }
+    }
+}
