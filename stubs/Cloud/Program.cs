@@ -1,6 +1,6 @@
 // Stand-in for the cloud transport server the plugin talks to. It answers the handshake over HTTP
-// and over the web socket, carries commands to the plugin (web socket, or RabbitMQ through the real
-// broker), takes the plugin's outgoing messages (web socket, RabbitMQ queues, HTTP intake, error
+// (refusing one without fingerprints) and over the web socket, carries commands to the plugin (web
+// socket, or RabbitMQ through the real broker), takes the plugin's outgoing messages (web socket, RabbitMQ queues, HTTP intake, error
 // reports) and lists them. Options come from the command line:
 //   --urls http://127.0.0.1:5080  --mode ws|rmq|rmq-http  --disabled true  --handshake-interval 30
 //   --report-alive 60  --subscriptions DeliveryOrder,TableOrder,Client  --log-level Info
@@ -102,7 +102,14 @@ app.UseWebSockets();
 
 app.MapPost("/api/front/handshake", async (HttpContext context) =>
 {
-    Record("Transport/Handshake", context.Request.Headers["TrnCorrelationId"], await new StreamReader(context.Request.Body).ReadToEndAsync(), "http");
+    var body = await new StreamReader(context.Request.Body).ReadToEndAsync();
+    Record("Transport/Handshake", context.Request.Headers["TrnCorrelationId"], body, "http");
+    // Without fingerprints the server cannot tell the terminal's organization.
+    if (string.IsNullOrWhiteSpace((string)JsonNode.Parse(body)?["Fingerprints"]))
+    {
+        context.Response.Headers["TrnExceptionType"] = "InvalidFingerPrintsException";
+        return Results.Json(new { Message = "Fingerprints are missing: the organization is unknown." }, statusCode: 403);
+    }
     if (!disabled)
         return Results.Json(HandshakeResponse(context.Request));
     context.Response.Headers["TrnExceptionType"] = "ExchangeDisabledException";

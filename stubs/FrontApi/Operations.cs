@@ -146,7 +146,8 @@ namespace Brarovo.Front.Api.InMemory
         public List<Order> Orders { get; } = new List<Order>();
         public List<Client> Clients { get; } = new List<Client>();
         public List<City> Cities { get; } = new List<City>();
-        public List<Street> Streets { get; } = new List<Street>();
+        /// <summary>Starts with the Front's own empty street (no name, no city), which the Front always holds.</summary>
+        public List<Street> Streets { get; } = new List<Street> { new Street { Id = new Guid("F8AAF1EC-8F46-907F-9357-E4C27BAB5F78"), Name = "" } };
         public List<Region> Regions { get; } = new List<Region>();
         public List<User> Users { get; } = new List<User>();
         public List<OrderType> OrderTypes { get; } = new List<OrderType>();

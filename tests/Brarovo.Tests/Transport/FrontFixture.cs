@@ -29,7 +29,6 @@ namespace Brarovo.Tests.Transport
     public sealed class FrontFixture
     {
         public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "brarovo-tests", "transport-" + Guid.NewGuid().ToString("N"));
-        private static readonly Street EmptyStreet = new Street { Id = new Guid("F8AAF1EC-8F46-907F-9357-E4C27BAB5F78"), Name = "" };
 
         /// <summary>The loopback port of the cloud stand-in, which the config's bug report URL names.</summary>
         public static readonly int CloudPort = FreePort();
@@ -56,7 +55,6 @@ namespace Brarovo.Tests.Transport
         {
             var city = new City { Id = Guid.NewGuid(), Name = "Springfield" };
             Front.Cities.Add(city);
-            Front.Streets.Add(EmptyStreet);
             Front.Streets.Add(MainStreet = new Street { Id = Guid.NewGuid(), Name = "Main", City = city, ExternalId = "CL-1" });
             Front.Clients.Add(Client = new Client { Id = Guid.NewGuid(), Name = "Ann", Surname = "Lee", Phone = "+100200", DateCreated = DateTime.Now.AddDays(-1) });
             Front.Users.Add(Courier = new User { Id = Guid.NewGuid(), Name = "Bob" });

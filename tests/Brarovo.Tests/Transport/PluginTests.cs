@@ -19,14 +19,22 @@ namespace Brarovo.Tests.Transport
         /// The Front creates the plugin once per process, so one test follows it from start to Dispose.
         /// </summary>
         [Fact]
-        public void Plugin_FromADisabledExchangeToCommandsAndChangesOverTheWebSocket()
+        public void Plugin_FromRefusedHandshakesToCommandsAndChangesOverTheWebSocket()
         {
-            f.Front.OrganizationFingerprint = new byte[] { 10, 255 };
             f.Front.TransportSettings.ServerUri = "http://127.0.0.1:" + FrontFixture.CloudPort;
             var plugin = new TransportPlugin();
             try
             {
                 Assert.Contains(TransportLocalResources.TransportButton, f.Front.ButtonCaptions);
+                using (var cloud = new CloudStandIn("--handshake-interval", "0.5"))
+                {
+                    CloudStandIn.Until(() => cloud.Received().Count(r => (string)r["route"] == "Transport/Handshake") >= 3);
+                    Assert.True(Shown("Fingerprints are undefined."));
+                    Assert.Single(cloud.Received(), r => (string)r["route"] == "BugReport" && ((string)r["data"]).Contains("HandshakeInvalidFingerPrints"));
+                    Assert.False(Shown("### Connecting to websocket"));
+                }
+
+                f.Front.OrganizationFingerprint = new byte[] { 10, 255 };
                 using (var cloud = new CloudStandIn("--disabled", "true", "--handshake-interval", "0.5"))
                 {
                     CloudStandIn.Until(() => cloud.Received().Any(r => ((string)r["data"]).Contains("HandshakeExchangeDisabled")));

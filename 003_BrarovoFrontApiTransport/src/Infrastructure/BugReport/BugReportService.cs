@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using braratroTransport.TransportService.Contracts;
 
 namespace Brarovo.Front.Api.Transport.Infrastructure.BugReport
@@ -19,10 +20,12 @@ namespace Brarovo.Front.Api.Transport.Infrastructure.BugReport
 
     /// <summary>
     /// Error reports of the handshake, sent through BugReportNotifier while the handshake's bug
-    /// report params allow them (before the first handshake they do).
+    /// report params allow them (before the first handshake they do). The handshake repeats, so each
+    /// error code is reported once per the config's bug report interval.
     /// </summary>
     public sealed class BugReportService : IBugReportService
     {
+        private readonly Dictionary<ReportErrorCode, DateTime> lastSent = new Dictionary<ReportErrorCode, DateTime>();
         private BugReportParams bugReportParams;
         private Guid? organizationId;
 
@@ -36,6 +39,12 @@ namespace Brarovo.Front.Api.Transport.Infrastructure.BugReport
         {
             if (bugReportParams != null && !bugReportParams.Enabled)
                 return;
+            if (lastSent.TryGetValue(errorCode, out var last) && DateTime.Now - last <= PluginContextEx.Config.BugReportNotifierForSpecifyExceptionIntervalMinutes)
+            {
+                PluginContextEx.Log.Warn($"Error report {errorCode} was ignored: one was sent at {last}.");
+                return;
+            }
+            lastSent[errorCode] = DateTime.Now;
             var error = new HandshakeErrorReport($"{errorCode}; organization: {organizationId}; exception: {exceptionType?.FullName}");
             PluginContextEx.BugReportNotifier.SendMessage(error, ReportExceptionType.Handshake);
         }
