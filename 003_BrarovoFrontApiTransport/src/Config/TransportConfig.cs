@@ -35,6 +35,7 @@ namespace Brarovo.Front.Api.Transport.Config
         private readonly object fileLock = new object();
         private readonly string settingsFile;
         private readonly Settings settings;
+        private string savedJson;
 
         private TransportConfig()
         {
@@ -71,9 +72,17 @@ namespace Brarovo.Front.Api.Transport.Config
             }
         }
 
+        /// <summary>
+        /// Writes the file only when the settings differ from what was last written, since every
+        /// handshake sets the fingerprints.
+        /// </summary>
         private void Save()
         {
-            File.WriteAllText(settingsFile, JsonConvert.SerializeObject(settings, Formatting.Indented));
+            var json = JsonConvert.SerializeObject(settings, Formatting.Indented);
+            if (json == savedJson)
+                return;
+            File.WriteAllText(settingsFile, json);
+            savedJson = json;
         }
 
         private sealed class Settings
