@@ -55,6 +55,7 @@ namespace Brarovo.Deployment.CustomActions
                         if (!process.HasExited)
                         {
                             Trace.TraceWarning("Procecess timeout exceeded. Terminating action with error.");
+                            process.Kill();
                             // int.MinValue marks a timeout; it has no entry in the error map
                             // unless one is registered, so it resolves to the generic
                             // unexpected-exit message.
@@ -175,6 +176,7 @@ namespace Brarovo.Deployment.CustomActions
             infoRecord.SetString(0, errorInfo.Message);
 
             var messageResult = session.Message((InstallMessage)errorInfo.Type, infoRecord);
+            infoRecord.Dispose();
             // Error and None are not user choices, so they are not logged as decisions.
             if (!messageResult.Equals(MessageResult.Error) && !messageResult.Equals(MessageResult.None))
             {

@@ -349,8 +349,10 @@ namespace Brarovo.Deployment.CustomActions
 
                         int t;
                         // Values below -1 are clamped to -1 (infinite), e.g. -5 becomes -1;
-                        // unparseable text gives DefaultTimeout.
-                        this.Timeout = int.TryParse(kvp.Value, out t) ? t < InfiniteTimeout ? InfiniteTimeout : t : DefaultTimeout;
+                        // unparseable text gives DefaultTimeout. ToCustomActionData writes the
+                        // value serialized (AddObject), so that form is read back with GetObject.
+                        var timeout = kvp.Value.StartsWith("<") ? source.GetObject<int>(kvp.Key).ToString() : kvp.Value;
+                        this.Timeout = int.TryParse(timeout, out t) ? t < InfiniteTimeout ? InfiniteTimeout : t : DefaultTimeout;
                         break;
 
                     case ActionDataKeys.ActionName:

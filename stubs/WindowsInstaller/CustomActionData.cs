@@ -45,17 +45,12 @@ namespace WixToolset.Dtf.WindowsInstaller
             }
         }
 
-        /// <summary>Simple values are kept as invariant text, any other value as XML.</summary>
+        /// <summary>Every value, a number too, is kept serialized as XML.</summary>
         public void AddObject<T>(string key, T value)
         {
             if (value == null)
             {
                 Add(key, null);
-                return;
-            }
-            if (value is IConvertible convertible)
-            {
-                Add(key, convertible.ToString(CultureInfo.InvariantCulture));
                 return;
             }
             var text = new StringBuilder();
@@ -69,7 +64,8 @@ namespace WixToolset.Dtf.WindowsInstaller
             var text = this[key];
             if (string.IsNullOrEmpty(text))
                 return default(T);
-            if (typeof(IConvertible).IsAssignableFrom(typeof(T)))
+            // Text that is no XML (a value written by hand) is read as a simple value.
+            if (!text.StartsWith("<") && typeof(IConvertible).IsAssignableFrom(typeof(T)))
                 return (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
             using (var reader = new StringReader(text))
                 return (T)new XmlSerializer(typeof(T)).Deserialize(reader);

@@ -98,7 +98,9 @@ namespace Brarovo.Tests.Deployment
             Assert.Equal(ActionResult.Success, SmartQtExecActions.SmartQtExecPrepareDeffered(session));
             Assert.Equal(string.Empty, session["Other"]);
             var data = new CustomActionData(session["Tool"]);
-            Assert.Equal("30000", data["Timeout"]);
+            Assert.Equal(30000, data.GetObject<int>("Timeout"));
+            SmartQuietExecCommandInfo.DefaultTimeout = 60000; // as in the process a deferred action runs in
+            Assert.Equal(30000, SmartQuietExecCommandInfo.Create(new Session(session.Database, data)).Timeout);
             Assert.Equal(new[] { "Tool db is broken", "Tool db is busy", "Tool db is old" },
                 data.GetObject<SmartExecError[]>("Errors").Select(e => e.Message).OrderBy(m => m));
 
