@@ -59,7 +59,10 @@ namespace Brarovo.Deployment.CustomActions.Common
                                };
                 // no target file => nothing to do
                 if (String.IsNullOrEmpty(contextData.TargetFile))
+                {
+                    File.Delete(contextData.IntermediateFile);
                     return ActionResult.NotExecuted;
+                }
 
                 // The trailing separator keeps StartsWith from accepting a sibling folder that
                 // shares the prefix, e.g. "C:\App2\x" under root "C:\App".

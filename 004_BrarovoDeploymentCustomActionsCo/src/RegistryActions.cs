@@ -205,7 +205,8 @@ namespace Brarovo.Deployment.CustomActions.Common
             switch (type & (LocatorTypes.FileName | LocatorTypes.RawValue))
             {
                 case LocatorTypes.Directory:
-                    value = Environment.ExpandEnvironmentVariables(value);
+                    value = Environment.ExpandEnvironmentVariables(rawValue.ToString());
+                    // The path is the value without the "#%" mark of an expandable string.
                     // Environment variables are expanded before the full path is taken, so
                     // "%ProgramFiles%\App" resolves properly; GetFullPath also throws on an
                     // invalid path, and the caller logs that.
@@ -218,7 +219,7 @@ namespace Brarovo.Deployment.CustomActions.Common
                     // A folder property gets a trailing separator.
                     return PathHelper.EnsureTrailingPathSeparator(value);
                 case LocatorTypes.FileName:
-                    value = Environment.ExpandEnvironmentVariables(value);
+                    value = Environment.ExpandEnvironmentVariables(rawValue.ToString());
                     value = Path.GetFullPath(value);
                     if (!File.Exists(value))
                     {

@@ -39,6 +39,9 @@ namespace Brarovo.Deployment.CustomActions.Common.FileManagement
 				foreach (var filesFilter in filesFilterList)
 				{
 					var sourceRoot = session[filesFilter.DirProperty];
+					// An unset folder property or a folder that is already gone leaves nothing to remove.
+					if (string.IsNullOrEmpty(sourceRoot) || !Directory.Exists(sourceRoot))
+						continue;
 					InternalRemoveFiles (session, sourceRoot, FileManagementActions.FileMatcher.GetFileFilter(filesFilter.FileName, filesFilter.Exclude), filesFilter.Component, filesFilter.InstallMode);
 				}
 

@@ -22,8 +22,10 @@ namespace Brarovo.Tests.Deployment
             var session = InstallerPackage.Open(
                 "CREATE TABLE `SmartRemoveFiles` (`Component` TEXT, `DirProperty` TEXT, `FileName` TEXT, `Exclude` TEXT, `InstallMode` INTEGER);\n" +
                 "CREATE TABLE `RemoveFile` (`FileKey` TEXT, `Component_` TEXT, `FileName` TEXT, `DirProperty` TEXT, `InstallMode` INTEGER);\n" +
+                "INSERT INTO `SmartRemoveFiles` VALUES ('C', 'UNSET', '*', '', 2);\n" +
+                "INSERT INTO `SmartRemoveFiles` VALUES ('C', 'GONE', '*', '', 2);\n" +
                 "INSERT INTO `SmartRemoveFiles` VALUES ('C', 'DATADIR', '*.log', '*keep.log', 2);\n",
-                new Dictionary<string, string> { ["DATADIR"] = folder });
+                new Dictionary<string, string> { ["DATADIR"] = folder, ["GONE"] = Path.Combine(folder, "gone") });
 
             Assert.Equal(ActionResult.Success, FileManagementActions.SmartRemoveFiles(session));
 

@@ -40,6 +40,7 @@ namespace Brarovo.Tests.Deployment
         [InlineData("Multi", 2, "a[~]b")]
         [InlineData("Dir", 0, "{dir}/")]
         [InlineData("File", 1, "{dir}/file.txt")]
+        [InlineData("ExpandDir", 0, "{dir}/")]
         [InlineData("Missing", 2, "kept")]
         [InlineData("MissingDir", 0, "kept")]
         [InlineData("MissingFile", 1, "kept")]
@@ -55,6 +56,7 @@ namespace Brarovo.Tests.Deployment
                 key.SetValue("QWord", 6000000000L, RegistryValueKind.QWord);
                 key.SetValue("Multi", new[] { "a", "b" }, RegistryValueKind.MultiString);
                 key.SetValue("Dir", folder);
+                key.SetValue("ExpandDir", folder, RegistryValueKind.ExpandString);
                 key.SetValue("File", Path.Combine(folder, "file.txt"));
                 key.SetValue("MissingDir", Path.Combine(folder, "nothing"));
                 key.SetValue("MissingFile", Path.Combine(folder, "nothing.txt"));

@@ -80,6 +80,8 @@ namespace Brarovo.Tests.Deployment
             var merged = StringProcessingActions.InternalMergeOptions(regex, "id", "A=x", "a=X", "a=y");
 
             Assert.Equal("a=y", StringProcessingActions.InternalParsedOptionListToString(merged, ",", "${id}=${value}"));
+            var userEdit = StringProcessingActions.InternalMergeOptions(regex, "id", "b=1", "A=2", "a=3");
+            Assert.Equal("A=2", StringProcessingActions.InternalParsedOptionListToString(userEdit, ",", "${id}=${value}"));
         }
     }
 }
