@@ -3,7 +3,7 @@
 // socket, or RabbitMQ through the real broker), takes the plugin's outgoing messages (web socket, RabbitMQ queues, HTTP intake, error
 // reports) and lists them. Options come from the command line:
 //   --urls http://127.0.0.1:5080  --mode ws|rmq|rmq-http  --disabled true  --handshake-interval 30
-//   --report-alive 60  --subscriptions DeliveryOrder,TableOrder,Client  --log-level Info
+//   --report-alive 60  --subscriptions DeliveryOrder,TableOrder,Client  --log-level Info  --fall-back-to-web-socket true
 //   --rmq-node 127.0.0.1:5672  --app-id guest  --password guest  --queue-in front.in  --queue-out front.out
 // POST /send?route=R (body: the command's JSON) pushes a command; GET /received lists what came back.
 using System.Collections.Concurrent;
@@ -43,7 +43,7 @@ object HandshakeResponse(HttpRequest request)
     {
         HandshakeInterval = TimeSpan.FromSeconds(double.Parse(Option("handshake-interval", "30"))),
         LogLevel = Option("log-level", "Info"),
-        ExchangeOptions = mode == "ws" ? 3 : mode == "rmq-http" ? 4 : 0,
+        ExchangeOptions = (mode == "ws" ? 3 : mode == "rmq-http" ? 4 : 0) | (bool.Parse(Option("fall-back-to-web-socket", "false")) ? 32 : 0),
         OrganizationId = Guid.Empty,
         BugReportParams = new { Enabled = true },
         EventSubscriptions = Option("subscriptions", "DeliveryOrder,TableOrder,Client").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => new { EntityType = s }),

@@ -117,7 +117,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
             var street = streetSearcher.SearchOrCreate(addressDto.Street, autoCreateStreet);
             PluginContextEx.Log.Info("Finish street search.");
 
-            var house = addressDto.House;
+            var house = addressDto.House ?? DefaultHouse;
             string building;
             if (!CheckTrimmedAddressFieldLength(addressDto.Building, 10, out building))
             {

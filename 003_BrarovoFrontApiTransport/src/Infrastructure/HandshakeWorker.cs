@@ -135,14 +135,15 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
 
 					var exchangeOptions = handshakeResult.ExchangeOptions;
 
-					if (cloudExchange == null || cloudExchange.ExchangeOptions != exchangeOptions)
+					if (cloudExchange == null || cloudExchange.ExchangeOptions != (exchangeOptions & ~FrontExchangeOptions.FallBackToWebSocket))
 					{
 						var oldOptionsStr = cloudExchange?.ExchangeOptions.ToString() ?? "none";
 						PluginContextEx.Log.Info($"Switch exchange strategy: {oldOptionsStr} -> {exchangeOptions}");
 
 						cloudExchange?.Dispose(true);
-						// FallBackToWebSocket is removed before choosing the implementation, so
-						// only the remaining flags decide which exchange is built.
+						// FallBackToWebSocket is removed before choosing the implementation (and
+						// in the comparison above), so only the remaining flags decide which
+						// exchange is built.
 						cloudExchange = CreateExchange(
 							exchangeOptions & ~FrontExchangeOptions.FallBackToWebSocket,
 							currentTransportServerUri);

@@ -724,10 +724,9 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
             public NatsMessageInHeader Header { get; }
             public string Json { get; }
             /// <summary>
-            /// A zero ExpiresAt counts as already expired, so a message with no expiry is rejected
-            /// by Handshake.
+            /// A zero ExpiresAt means the message has no expiry, so it never counts as expired.
             /// </summary>
-            public bool Expired => Header.ExpiresAt == 0 || Header.ExpiresAt <= DateTime.UtcNow.ToUnixTime();
+            public bool Expired => Header.ExpiresAt != 0 && Header.ExpiresAt <= DateTime.UtcNow.ToUnixTime();
         }
 
         [DataContract]

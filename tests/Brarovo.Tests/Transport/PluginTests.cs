@@ -43,7 +43,7 @@ namespace Brarovo.Tests.Transport
                     Assert.False(Shown("### Connecting to websocket"));
                 }
 
-                using (var cloud = new CloudStandIn("--handshake-interval", "0.5", "--subscriptions", "DeliveryOrder"))
+                using (var cloud = new CloudStandIn("--handshake-interval", "0.5", "--subscriptions", "DeliveryOrder", "--fall-back-to-web-socket", "true"))
                 {
                     CloudStandIn.Until(() => Shown("### Authorized") && Shown("Exchange with Cloud API is enabled"));
                     Assert.Contains("0aff;", (string)cloud.ReceivedOn("Transport/Handshake")["data"]);
@@ -59,6 +59,7 @@ namespace Brarovo.Tests.Transport
                     CloudStandIn.Until(() => cloud.Received().Count(r => (string)r["route"] == OutgoingRoutes.DeliveryOrderUpdated) >= 3);
                     Assert.Null(cloud.ReceivedOn(OutgoingRoutes.TableOrderUpdated));
 
+                    Assert.Single(f.Front.Output.ToList(), line => line.Contains("CloudExchange created: WebsocketExchange"));
                     f.Front.ClickButton(TransportLocalResources.TransportButton);
                     Assert.Contains(f.Front.Output, line => line.StartsWith("WARNING: [Cloud API] Handshake was successful"));
                 }

@@ -32,7 +32,7 @@ namespace Brarovo.Tests.Transport
         }
 
         [Fact]
-        public void AddressConverter_Line1WinsAndCoordinatesAloneGiveTheEmptyStreet()
+        public void AddressConverter_Line1WinsAndCoordinatesAloneGiveTheEmptyStreetAndAMissingHouseThePlaceholder()
         {
             var converter = new AddressConverter();
 
@@ -46,6 +46,8 @@ namespace Brarovo.Tests.Transport
             Assert.Equal("0", coordinates.Address.House);
             Assert.False(coordinates.Address.IsValid());
             Assert.Throws<NullReferenceException>(() => converter.Convert(new DeliveryPoint(), true));
+            var noHouse = converter.Convert(new DeliveryPoint { Address = new Address { Street = new Street { City = "Springfield", Name = "Main" } } }, false);
+            Assert.Equal("0", noHouse.Address.House);
         }
 
         [Fact]
