@@ -133,19 +133,18 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
 						PluginContextEx.Config.SetTransportServiceUri(newTransportServerUri);
 					}
 
-					var exchangeOptions = handshakeResult.ExchangeOptions;
+					// FallBackToWebSocket is removed before comparing and choosing the
+					// implementation, so only the remaining flags decide which exchange is built.
+					var exchangeOptions = handshakeResult.ExchangeOptions & ~FrontExchangeOptions.FallBackToWebSocket;
 
-					if (cloudExchange == null || cloudExchange.ExchangeOptions != (exchangeOptions & ~FrontExchangeOptions.FallBackToWebSocket))
+					if (cloudExchange == null || cloudExchange.ExchangeOptions != exchangeOptions)
 					{
 						var oldOptionsStr = cloudExchange?.ExchangeOptions.ToString() ?? "none";
 						PluginContextEx.Log.Info($"Switch exchange strategy: {oldOptionsStr} -> {exchangeOptions}");
 
 						cloudExchange?.Dispose(true);
-						// FallBackToWebSocket is removed before choosing the implementation (and
-						// in the comparison above), so only the remaining flags decide which
-						// exchange is built.
 						cloudExchange = CreateExchange(
-							exchangeOptions & ~FrontExchangeOptions.FallBackToWebSocket,
+							exchangeOptions,
 							currentTransportServerUri);
 						PluginContextEx.Log.Info($"CloudExchange created: {cloudExchange.GetType().Name}");
 						// Cleared so the new exchange sees no previous credentials and connects
