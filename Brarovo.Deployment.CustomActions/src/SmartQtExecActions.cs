@@ -170,7 +170,7 @@ namespace Brarovo.Deployment.CustomActions
         /// </summary>
         private static bool TryGetActionResult(this Session session, SmartExecError errorInfo, out ActionResult actionResult)
         {
-            var tryAgain = true;
+            var hasResult = true;
 
             var infoRecord = new Record(1);
             infoRecord.SetString(0, errorInfo.Message);
@@ -183,18 +183,18 @@ namespace Brarovo.Deployment.CustomActions
                 Trace.TraceInformation("Interactive user decision: {0}", messageResult);
             }
 
-            switch ((int)messageResult)
+            switch (messageResult)
             {
-                case (int)MessageResult.Error:
+                case MessageResult.Error:
                     throw new InstallerException("An error was found in the message handler.");
 
                 // None means no UI handled the message; treated as UserExit.
-                case (int)MessageResult.None:
+                case MessageResult.None:
                     Trace.TraceInformation("Command exit code is {0}. Translated message: {1}.", errorInfo.Error, errorInfo.Message);
                     actionResult = ActionResult.UserExit;
                     break;
 
-                case (int)MessageResult.OK:
+                case MessageResult.OK:
                     // An OK button carries no decision, so the result follows the registered
                     // severity.
                     switch (errorInfo.Severity)
@@ -219,24 +219,24 @@ namespace Brarovo.Deployment.CustomActions
 
                     break;
 
-                case (int)MessageResult.Cancel:
+                case MessageResult.Cancel:
                     actionResult = ActionResult.UserExit;
                     break;
 
-                case (int)MessageResult.Abort:
+                case MessageResult.Abort:
                     actionResult = ActionResult.Failure;
                     break;
 
                 // Failure is only provisional; returning false makes the caller run the command
                 // again.
-                case (int)MessageResult.Retry:
+                case MessageResult.Retry:
                     actionResult = ActionResult.Failure;
-                    tryAgain = false;
+                    hasResult = false;
                     break;
 
-                case (int)MessageResult.Ignore:
-                case (int)MessageResult.Yes:
-                case (int)MessageResult.No:
+                case MessageResult.Ignore:
+                case MessageResult.Yes:
+                case MessageResult.No:
                     actionResult = ActionResult.Success;
                     break;
 
@@ -244,7 +244,7 @@ namespace Brarovo.Deployment.CustomActions
                     throw new InstallerException($"Unknown message result: {messageResult}");
             }
 
-            return tryAgain;
+            return hasResult;
         }
     }
 }
