@@ -33,18 +33,18 @@ namespace Brarovo.Deployment.CustomActions.Common
         private static readonly Lazy<HashAlgorithm> sha256 = new Lazy<HashAlgorithm>(() => new SHA256Cng());
 
         [CustomAction]
-        public static ActionResult WriteIntegrityVerificationFile(Session @session)
+        public static ActionResult WriteIntegrityVerificationFile(Session session)
         {
-            using (@session.AttachCustomActionTracing("WriteIntegrityVerificationFile"))
+            using (session.AttachCustomActionTracing("WriteIntegrityVerificationFile"))
             {
-                var database = @session.Database;
+                var database = session.Database;
                 // The property holds the integrity file path and an optional checksum file path,
                 // separated by ';'. An empty property yields one empty entry, which ends in
                 // NotExecuted below.
-                var targetsPaths = @session["IntegrityCheckFileTargetPaths"].Split(';');
+                var targetsPaths = session["IntegrityCheckFileTargetPaths"].Split(';');
                 var contextData = new IntegrityVerificationContext
                                   {
-                                      Comments = IntegrityFileComments.Select(@session.Format).ToArray(),
+                                      Comments = IntegrityFileComments.Select(session.Format).ToArray(),
                                       IntermediateFile = Path.GetTempFileName(),
                                       TargetFile = targetsPaths.First(),
                                       HashSumsFile = targetsPaths.Length > 1 ? targetsPaths[1] : null
@@ -90,7 +90,7 @@ namespace Brarovo.Deployment.CustomActions.Common
                         // component is not being installed, and the IsNullOrEmpty filter drops
                         // such rows.
                         var content = filesView.Select(record => new FileIntegrityInfo(
-                                  @session.Format($"[#{record["File"]}]"),
+                                  session.Format($"[#{record["File"]}]"),
                                   record.GetInteger("FileSize"),
                                   record.GetString("Version"),
                                   hashes.TryGetValue(record.GetString("File"), out var hash) ? hash : null))
@@ -103,7 +103,7 @@ namespace Brarovo.Deployment.CustomActions.Common
                         // both using blocks while the views are open.
                         GetIntegrityFileProcessor().Write(contextData.IntermediateFile, content);
                         // execute deferred action
-                        @session.DoAction("ExecWriteIntegrityVerificationFile", contextData.AsCustomActionData());
+                        session.DoAction("ExecWriteIntegrityVerificationFile", contextData.AsCustomActionData());
                         return ActionResult.Success;
                     }
                 }

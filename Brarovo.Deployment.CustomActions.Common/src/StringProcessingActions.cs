@@ -112,7 +112,7 @@ namespace Brarovo.Deployment.CustomActions.Common
 
             var userOptionsParsed = parsingExpr.Matches(userOptions ?? "").Cast<Match>().ToList();
             var newOptionsParsed = parsingExpr.Matches(newOptions ?? "").Cast<Match>().ToList();
-            var baseOptionsparsed = parsingExpr.Matches(baseOptions ?? "").Cast<Match>().ToList();
+            var baseOptionsParsed = parsingExpr.Matches(baseOptions ?? "").Cast<Match>().ToList();
 
 
             // Two matches are equal as values when all their capture groups, not counting the
@@ -128,14 +128,14 @@ namespace Brarovo.Deployment.CustomActions.Common
 
             // User items that differ from every base item are user edits and take priority over
             // desired items.
-            var removedParams = userOptionsParsed.Except(baseOptionsparsed, valueComparer);
+            var userEditedOptions = userOptionsParsed.Except(baseOptionsParsed, valueComparer);
             // Base items missing from the user list, with the same values, were deleted by the
             // user and so are removed from the desired list.
-            var addedParams = baseOptionsparsed.Except(userOptionsParsed, valueComparer);
+            var userDeletedOptions = baseOptionsParsed.Except(userOptionsParsed, valueComparer);
 
             // Union by id keeps the user's version of an option when the desired list also holds
             // one with the same id.
-            var mergedItems = removedParams.Union(newOptionsParsed.Except(addedParams, idComparer), idComparer)
+            var mergedItems = userEditedOptions.Union(newOptionsParsed.Except(userDeletedOptions, idComparer), idComparer)
                 .OrderBy(match => match.Groups[parsingOptionId].Value);
             return mergedItems;
         }

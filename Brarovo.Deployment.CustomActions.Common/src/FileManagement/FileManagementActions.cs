@@ -42,7 +42,7 @@ namespace Brarovo.Deployment.CustomActions.Common.FileManagement
 					// An unset folder property or a folder that is already gone leaves nothing to remove.
 					if (string.IsNullOrEmpty(sourceRoot) || !Directory.Exists(sourceRoot))
 						continue;
-					InternalRemoveFiles (session, sourceRoot, FileManagementActions.FileMatcher.GetFileFilter(filesFilter.FileName, filesFilter.Exclude), filesFilter.Component, filesFilter.InstallMode);
+					InternalRemoveFiles (session, sourceRoot, FileMatcher.GetFileFilter(filesFilter.FileName, filesFilter.Exclude), filesFilter.Component, filesFilter.InstallMode);
 				}
 
 				return ActionResult.Success;
@@ -113,7 +113,7 @@ namespace Brarovo.Deployment.CustomActions.Common.FileManagement
 							"\tInclude = " + filesFilter.FileName + Environment.NewLine +
 							"\tExclude = " + filesFilter.Exclude);
 						InternalMoveFiles(session, sourceDir, destDir,
-							FileManagementActions.FileMatcher.GetFileFilter(includeMask, excludeMask),
+							FileMatcher.GetFileFilter(includeMask, excludeMask),
 							filesFilter.Component, filesFilter.InstallMode);
 					}
 					catch (Exception error)
@@ -363,25 +363,25 @@ namespace Brarovo.Deployment.CustomActions.Common.FileManagement
 			{
 				// Нужно сделать защиту всех спец. символов, иначе некоторые *.* будут распознаны не верно
 				var dotEscape = "__DOT__";
-				var dotEscapeDstar = "__DSTAR__";
-				var dotEscapeStar = "__STAR__";
-				var dotEscapeQm = "__QM__";
+				var doubleStarEscape = "__DSTAR__";
+				var starEscape = "__STAR__";
+				var questionMarkEscape = "__QM__";
 				// Wildcards are swapped for placeholders before Regex.Escape and restored after
 				// it, so "." stays a literal dot and "*" is not escaped into "\*". "**" has to be
 				// replaced before "*" or it would become two single-star placeholders.
 				var escapedMask = mask
-					.Replace(".", dotEscape)                       // D
-					.Replace("**", dotEscapeDstar)                 // DS
-					.Replace("*", dotEscapeStar)                   // St
-					.Replace("?", dotEscapeQm);                    // QM
+					.Replace(".", dotEscape)
+					.Replace("**", doubleStarEscape)
+					.Replace("*", starEscape)
+					.Replace("?", questionMarkEscape);
 
 				escapedMask = Regex.Escape(escapedMask);
 
 				escapedMask = escapedMask
-					.Replace(dotEscape, "[.]")                     // D
-					.Replace(dotEscapeDstar, ".*")                 // DS
-					.Replace(dotEscapeStar, @"[^\\]*")             // St
-					.Replace(dotEscapeQm, @"[^\\]");               // QM
+					.Replace(dotEscape, "[.]")
+					.Replace(doubleStarEscape, ".*")
+					.Replace(starEscape, @"[^\\]*")
+					.Replace(questionMarkEscape, @"[^\\]");
 
 				// The pattern matches only at the path start or right after a backslash and must
 				// reach the end, so "*.log" turns into (^|\\)[^\\]*[.]log$ and matches
