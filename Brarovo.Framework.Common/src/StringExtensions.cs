@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 
 namespace Brarovo.Framework.Common
@@ -35,11 +34,6 @@ namespace Brarovo.Framework.Common
             if (value == null || value.Length <= maxLength)
                 return value;
             return value.Substring(0, maxLength - ellipsis.Length) + ellipsis;
-        }
-
-        public static string Join(this IEnumerable<string> values, string separator)
-        {
-            return string.Join(separator, values);
         }
 
         /// <summary>

@@ -47,8 +47,8 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 
                 // flushRaw is false because there is no raw address to write into the additional
                 // info.
-                var additionalInfo2 = CreateAddressAdditionalInfo(addressDto: null, flushRaw: false, comment: deliveryPoint.Comment);
-                var emptyAddress = new AddressWrapper(StreetSearcher.EmptyStreet.Value, DefaultHouse, null, null, null, null, null, null, null, additionalInfo2, null, coordinates.Latitude, coordinates.Longitude, null);
+                var additionalInfo = CreateAddressAdditionalInfo(addressDto: null, flushRaw: false, comment: deliveryPoint.Comment);
+                var emptyAddress = new AddressWrapper(StreetSearcher.EmptyStreet.Value, DefaultHouse, null, null, null, null, null, null, null, additionalInfo, null, coordinates.Latitude, coordinates.Longitude, null);
                 return new AddressConvertResult(emptyAddress, false);
             }
 
@@ -127,11 +127,11 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
             // The raw address goes into additional info when the street was not resolved or a
             // field was dropped, so the text survives somewhere.
             var flushRaw = street == null || additionalFieldsConversionProblem;
-            var additionalInfo3 = CreateAddressAdditionalInfo(addressDto, flushRaw, deliveryPoint.Comment);
+            var addressAdditionalInfo = CreateAddressAdditionalInfo(addressDto, flushRaw, deliveryPoint.Comment);
             // With no street found, a composed text line is used in its place, which keeps the
             // address valid despite the empty street.
-            var line1Address2 = street == null ? CreateLine1Address(addressDto) : null;
-            var address = new AddressWrapper(street ?? StreetSearcher.EmptyStreet.Value, house, building, flat, entrance, floor, doorphone, index, externalCartographyId, additionalInfo3, region, coordinates?.Latitude, coordinates?.Longitude, line1Address2);
+            var composedLine1 = street == null ? CreateLine1Address(addressDto) : null;
+            var address = new AddressWrapper(street ?? StreetSearcher.EmptyStreet.Value, house, building, flat, entrance, floor, doorphone, index, externalCartographyId, addressAdditionalInfo, region, coordinates?.Latitude, coordinates?.Longitude, composedLine1);
             PluginContextEx.Log.Info($"Result address: {address.ToJson()}");
             return new AddressConvertResult(address, additionalFieldsConversionProblem);
         }

@@ -51,20 +51,20 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
                 MessagesQueueManager.UploadOrderError(errorInfo, log.CorrelationId);
                 throw;
             }
-            catch (EntityNotFoundException ex2)
+            catch (EntityNotFoundException ex)
             {
-                log.Info($"Can not create delivery order {orderId} / {deliveryId}: {ex2.Message}.");
-                var errorInfo2 = OrderErrorInfoFactory.Create(ex2, orderId);
-                MessagesQueueManager.UploadOrderError(errorInfo2, log.CorrelationId);
+                log.Info($"Can not create delivery order {orderId} / {deliveryId}: {ex.Message}.");
+                var errorInfo = OrderErrorInfoFactory.Create(ex, orderId);
+                MessagesQueueManager.UploadOrderError(errorInfo, log.CorrelationId);
                 throw;
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                log.Info($"Can not create delivery order {orderId} / {deliveryId}: {ex3}.");
+                log.Info($"Can not create delivery order {orderId} / {deliveryId}: {ex}.");
                 // Errors that are not expected are reported as internal server errors carrying the
                 // order id.
-                var errorInfo3 = OrderErrorInfoFactory.CreateInternalServerError(ex3, orderId);
-                MessagesQueueManager.UploadOrderError(errorInfo3, log.CorrelationId);
+                var errorInfo = OrderErrorInfoFactory.CreateInternalServerError(ex, orderId);
+                MessagesQueueManager.UploadOrderError(errorInfo, log.CorrelationId);
                 throw;
             }
         }

@@ -63,10 +63,9 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 
             // Name and surname words form one set; duplicates and blanks are removed.
             var names = (customer.Name ?? string.Empty).Split(' ').Union((customer.Surname ?? string.Empty).Split(' ')).Where(s => !string.IsNullOrWhiteSpace(s)).ToArray();
-            var phones = new List<string> { phone };
             // The search is partial on phone, so the name check narrows the results to the same
             // person.
-            var foundClients = PluginContext.Operations.SearchClients(phones.Join(" "), PluginContext.Operations.GetCredentials(), SearchType.Partial, ClientFields.Phone).Where(c => AreNamesSetsSame(c.NameSurname().Split(' '), names)).ToArray();
+            var foundClients = PluginContext.Operations.SearchClients(phone, PluginContext.Operations.GetCredentials(), SearchType.Partial, ClientFields.Phone).Where(c => AreNamesSetsSame(c.NameSurname().Split(' '), names)).ToArray();
             if (foundClients.Length == 0)
             {
                 return null;
@@ -88,10 +87,10 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
         /// </summary>
         private static bool AreNamesSetsSame(ICollection<string> names1, ICollection<string> names2)
         {
-            var num = names1.Intersect(names2, StringComparer.CurrentCultureIgnoreCase).Count();
-            if (names1.Count != num)
+            var commonCount = names1.Intersect(names2, StringComparer.CurrentCultureIgnoreCase).Count();
+            if (names1.Count != commonCount)
             {
-                return names2.Count == num;
+                return names2.Count == commonCount;
             }
 
             return true;
