@@ -87,7 +87,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
             var host = PluginContext.Operations.GetHostRestaurant();
             // Takes the first address the host name resolves to. It may be IPv6 or a loopback
             // address.
-            var ip = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).AddressList[0];
+            var ip = Dns.GetHostEntry(Dns.GetHostName()).AddressList[0];
             var versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
             var comment = $"TerminalGroupId: {PluginContextEx.Config.TerminalGroup.Id}";
 

@@ -55,7 +55,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
             }
 
             // Null, not zero, means nothing was recorded since the last reset.
-            return attempts == 0 ? (int?) null : attempts;
+            return attempts == 0 ? null : attempts;
         }
     }
 }

@@ -425,8 +425,8 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
 			RmqInRmqOutExchange exchange = exchangeOptions.HasFlag(FrontExchangeOptions.RmqInHttpOutExchange) ?
 				new RmqInHttpOutExchange(new TransportMessageProcessor(messagesQueueManager, incomingMessageCounter), new EventLoggerFactory(PluginContextEx.Log), exchangeOptions, transportServerUri) :
 				new RmqInRmqOutExchange(new TransportMessageProcessor(messagesQueueManager, incomingMessageCounter), new EventLoggerFactory(PluginContextEx.Log), exchangeOptions);
-			((ICloudExchange)exchange).OnStartListening += messagesQueueManager.SetMessageSender;
-			((ICloudExchange)exchange).OnStopListening += () => messagesQueueManager.SetMessageSender(null);
+			exchange.OnStartListening += messagesQueueManager.SetMessageSender;
+			exchange.OnStopListening += () => messagesQueueManager.SetMessageSender(null);
 
 			return exchange;
 		}

@@ -5,7 +5,6 @@ using braratroTransport.TransportService.Client;
 using Newtonsoft.Json;
 using braratroTransport.TransportService.Contracts;
 using Brarovo.Front.Api.Transport.Extensions;
-using Formatting = Newtonsoft.Json.Formatting;
 
 namespace Brarovo.Front.Api.Transport.Infrastructure
 {

@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using Formatting = System.Xml.Formatting;
+using braratroTransport.TransportService.Contracts;
 
 namespace Brarovo.Front.Api.Transport.Infrastructure
 {
@@ -17,7 +17,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
         private readonly TimeSpan dailyLogTime = new TimeSpan(0, 5, 0);
         private readonly TimeSpan statusRate = TimeSpan.FromMinutes(10);
         private string uocId;
-        private global::braratroTransport.TransportService.Contracts.FrontExchangeOptions? exchangeOptions;
+        private FrontExchangeOptions? exchangeOptions;
         private bool handshakeSuccess;
 
         public LogVersionWorker(HandshakeWorker handshakeWorker, WebSocketWorker webSocketWorker)
@@ -71,12 +71,12 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
                 // so early status lines leave out the mode and show an empty UocId.
                 if (exchangeOptions != null)
                 {
-                    var isUoc = exchangeOptions.Value.HasFlag(global::braratroTransport.TransportService.Contracts.FrontExchangeOptions.Uoc);
-                    var isUoc_s = isUoc ? "On, " : "Off";
+                    var isUoc = exchangeOptions.Value.HasFlag(FrontExchangeOptions.Uoc);
+                    var uocMode = isUoc ? "On, " : "Off";
                     // The connection is reported as up when the worker is skipping HTTP
                     // handshakes.
-                    var isConnection_s = isUoc ? (webSocketWorker.SkipHttpHandshakes ? "Connected" : "Disconnected") : string.Empty;
-                    statusMessage += $" WebSocket mode: {isUoc_s}{isConnection_s}";
+                    var connectionState = isUoc ? (webSocketWorker.SkipHttpHandshakes ? "Connected" : "Disconnected") : string.Empty;
+                    statusMessage += $" WebSocket mode: {uocMode}{connectionState}";
                 }
 
                 var tg = PluginContextEx.Config.TerminalGroup;

@@ -50,7 +50,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
                 sensors.Remove(WebSocketSensor.WsNotSupported);
             }
 
-            return state == WebSocketSensor.None ? null : (int?)(int)state;
+            return state == WebSocketSensor.None ? null : (int)state;
         }
 
         public bool HasAny(params WebSocketSensor[] sensorsToCheck)

@@ -538,7 +538,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
         private async Task SendMessage(Message message, ClientWebSocket ws, CancellationToken cancellationToken)
         {
             // An expired message is dropped without being sent.
-            var (expired, expireAtUnix) = MessageHelper.GetExpiration(message);
+            var (expired, expiresInMs) = MessageHelper.GetExpiration(message);
             if (expired)
             {
                 return;
@@ -546,7 +546,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
 
             // The expiration value is added as milliseconds to the current time to get an absolute
             // Unix time.
-            var expireAt = expireAtUnix == null ? (long?)null : DateTime.UtcNow.AddMilliseconds(expireAtUnix.Value).ToUnixTime();
+            var expireAt = expiresInMs == null ? (long?)null : DateTime.UtcNow.AddMilliseconds(expiresInMs.Value).ToUnixTime();
 
             var payload = new NatsMessageOut(
                     message.CorrelationId,

@@ -44,7 +44,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
         /// Whether the message's time to live has passed, and otherwise the milliseconds it has left
         /// (null for a message that never expires).
         /// </summary>
-        public static (bool expired, long? expireAtUnix) GetExpiration(Message message)
+        public static (bool expired, long? expiresInMs) GetExpiration(Message message)
         {
             if (message.Expiration == null)
                 return (false, null);

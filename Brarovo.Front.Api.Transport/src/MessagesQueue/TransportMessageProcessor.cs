@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using braratroTransport.Logging.Events;
+using braratroTransport.OrdersService.Contracts.Front.Incoming;
+using braratroTransport.PublicApi.Contracts.Front;
+using braratroTransport.RabbitMqClient;
 using braratroTransport.Utils;
 using Brarovo.Front.Api.Transport.MobileDeliveryOrder;
 using Brarovo.Front.Api.Transport.TerminalGroupData;
@@ -12,7 +15,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
     /// Entry point for messages from RabbitMQ. Two internal routes get their own handlers and every
     /// other route goes to the general incoming processor.
     /// </summary>
-    public sealed class TransportMessageProcessor : global::braratroTransport.RabbitMqClient.IMessageProcessor, IDisposable
+    public sealed class TransportMessageProcessor : IMessageProcessor, IDisposable
     {
         private readonly MobileDeliveryOrderProcessor mobileDeliveryOrderProcessor;
         private readonly TerminalGroupDataProcessor terminalGroupDataProcessor;
@@ -59,7 +62,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
             {
                 case "Internal/GetTerminalGroupData":
                 {
-                    var request = message.FromJson<global::braratroTransport.PublicApi.Contracts.Front.CollectTerminalGroupDataRequest>();
+                    var request = message.FromJson<CollectTerminalGroupDataRequest>();
                     // The body is parsed before replyTo is checked, so bad JSON fails first. These
                     // routes need a reply queue because they answer the request.
                     if (string.IsNullOrWhiteSpace(replyTo))
@@ -71,7 +74,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
                     break;
                 case "Orders/MobileSyncOrders":
                 {
-                    var request = message.FromJson<global::braratroTransport.OrdersService.Contracts.Front.Incoming.MobileOrdersSyncRequest>();
+                    var request = message.FromJson<MobileOrdersSyncRequest>();
                     if (string.IsNullOrWhiteSpace(replyTo))
                     {
                         throw new ArgumentNullException(nameof(replyTo));

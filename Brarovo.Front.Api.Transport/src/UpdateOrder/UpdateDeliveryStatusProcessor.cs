@@ -15,7 +15,7 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 	using Brarovo.Front.Localization.Resources;
 
 	using DeliveryStatus = Brarovo.Front.Api.Data.Brd.DeliveryStatus;
-	using Global = global::braratroTransport.OrdersService.Contracts.Front.Common;
+	using TransportDeliveryStatus = global::braratroTransport.OrdersService.Contracts.Front.Common.DeliveryStatus;
 
 	using global::braratroTransport.OrdersService.Contracts.Front.Incoming;
 	using global::braratroTransport.Utils;
@@ -75,7 +75,7 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 
 			// Waiting from a new or NextSms status only prepares the order for sending and ends
 			// there; other current statuses fall through to the transition table below.
-			if (newStatus == Global.DeliveryStatus.Waiting)
+			if (newStatus == TransportDeliveryStatus.Waiting)
 			{
 				if (currentStatus.IsFrontNewStatus() || currentStatus == DeliveryStatus.NextSms)
 				{
@@ -86,7 +86,7 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 
 			// OnWay from a new or waiting status sends the delivery. Preparation runs first only
 			// when that has not already happened (the order is new or NextSms).
-			if (newStatus == Global.DeliveryStatus.OnWay)
+			if (newStatus == TransportDeliveryStatus.OnWay)
 			{
 				if (currentStatus.IsFrontNewStatus() || currentStatus.IsFrontWaitingStatus())
 				{
@@ -119,7 +119,7 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 
 			// Marking a sent order as delivered needs a delivery date; without one the request is
 			// rejected and nothing is submitted.
-			if (currentStatus == DeliveryStatus.Sent && newStatus == Global.DeliveryStatus.Closed)
+			if (currentStatus == DeliveryStatus.Sent && newStatus == TransportDeliveryStatus.Closed)
 			{
 				if (request.DeliveryDate is null)
 				{
@@ -130,21 +130,21 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 				editSession.SetDeliveryDelivered(order);
 				editSession.ChangeDeliveryActualDeliverTime(request.DeliveryDate.Value, order);
 			}
-			else if (currentStatus == DeliveryStatus.Closed && newStatus == Global.DeliveryStatus.OnWay)
+			else if (currentStatus == DeliveryStatus.Closed && newStatus == TransportDeliveryStatus.OnWay)
 			{
 				// Reopening a closed delivery also clears its actual delivery time.
 				editSession.SetDeliveryUndelivered(order);
 				editSession.ChangeDeliveryActualDeliverTime(null, order);
 			}
-			else if (currentStatus == DeliveryStatus.Sent && newStatus == Global.DeliveryStatus.OnWay)
+			else if (currentStatus == DeliveryStatus.Sent && newStatus == TransportDeliveryStatus.OnWay)
 			{
 				// статус в Front не меняется
 			}
-			else if (currentStatus == DeliveryStatus.Closed && newStatus == Global.DeliveryStatus.Closed)
+			else if (currentStatus == DeliveryStatus.Closed && newStatus == TransportDeliveryStatus.Closed)
 			{
 				// статус в Front не меняется
 			}
-			else if (currentStatus.IsFrontNewStatus() && newStatus == Global.DeliveryStatus.New)
+			else if (currentStatus.IsFrontNewStatus() && newStatus == TransportDeliveryStatus.New)
 			{
 				// статус в Front не меняется
 			}
