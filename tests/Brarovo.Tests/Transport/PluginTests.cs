@@ -37,7 +37,7 @@ namespace Brarovo.Tests.Transport
                 f.Front.OrganizationFingerprint = new byte[] { 10, 255 };
                 using (var cloud = new CloudStandIn("--disabled", "true", "--handshake-interval", "0.5"))
                 {
-                    CloudStandIn.Until(() => cloud.Received().Any(r => ((string)r["data"]).Contains("HandshakeExchangeDisabled")));
+                    CloudStandIn.Until(() => cloud.Received().Any(r => ((string)r["data"]).Contains("HandshakeExchangeDisabled")) && Shown("Exchange with Cloud API is disabled"));
                     Assert.True(Shown("Exchange is disabled for this terminal group."));
                     Assert.True(Shown("Exchange with Cloud API is disabled"));
                     Assert.False(Shown("### Connecting to websocket"));
